@@ -133,6 +133,7 @@ namespace FreeAdMarketerApp
             pnlML.Controls.Add(lblFeat);
 
             this.Controls.Add(pnlML);
+            pnlML.BringToFront();
         }
 
         private void UpdateStatusLabel()
