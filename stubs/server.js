@@ -28,14 +28,12 @@ const server = http.createServer((req, res) =>
         {
             try
             {
-                const key = JSON.parse(body).key;
-                if (typeof key !== 'string' || !key) throw new Error('no key');
-                licenseKey = key;
+                licenseKey = JSON.parse(body).key || null;
                 send(res, 200, 'application/json', JSON.stringify({ ok: true }));
             }
             catch (e)
             {
-                send(res, 400, 'application/json', JSON.stringify({ ok: false, error: 'expected {"key": "..."}' }));
+                send(res, 400, 'text/plain', 'Bad JSON');
             }
         });
         return;
