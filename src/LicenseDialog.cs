@@ -34,20 +34,20 @@ namespace FreeAdMarketerApp
             pnlTop.Controls.Add(lblSub);
             this.Controls.Add(pnlTop);
 
-            var pnlML = new Panel { Dock = DockStyle.Fill, Padding = new Padding(24, 16, 24, 16) };
+            var pnlMain = new Panel { Dock = DockStyle.Fill, Padding = new Padding(24, 16, 24, 16) };
             
             lblStatus = new Label { Dock = DockStyle.Top, Height = 36, Font = new Font("Segoe UI", 10f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft };
             UpdateStatusLabel();
-            pnlML.Controls.Add(lblStatus);
+            pnlMain.Controls.Add(lblStatus);
 
-            var lblK = new Label { Text = "Enter License Key (Format: SELDAREN-ADS-XXXXXXXX-XXXXXXXX):", Font = new Font("Segoe UI", 9f, FontStyle.Bold), ForeColor = Color.FromArgb(203, 213, 225), Location = new Point(24, 60), AutoSize = true };
-            pnlML.Controls.Add(lblK);
+            var lblKey = new Label { Text = "Enter License Key (Format: SELDAREN-ADS-XXXXXXXX-XXXXXXXX):", Font = new Font("Segoe UI", 9f, FontStyle.Bold), ForeColor = Color.FromArgb(203, 213, 225), Location = new Point(24, 60), AutoSize = true };
+            pnlMain.Controls.Add(lblKey);
 
             txtKey = new TextBox { Font = new Font("Consolas", 11f), BackColor = Color.FromArgb(30, 41, 59), ForeColor = Color.White, BorderStyle = BorderStyle.FixedSingle, Location = new Point(24, 86), Width = 510, Text = LicenseManager.GetSavedKey() };
-            pnlML.Controls.Add(txtKey);
+            pnlMain.Controls.Add(txtKey);
 
             lblMsg = new Label { Location = new Point(24, 122), Width = 510, Height = 30, Font = new Font("Segoe UI", 9f), ForeColor = Color.FromArgb(148, 163, 184) };
-            pnlML.Controls.Add(lblMsg);
+            pnlMain.Controls.Add(lblMsg);
 
             var btnActivate = new Button
             {
@@ -79,7 +79,7 @@ namespace FreeAdMarketerApp
                     lblMsg.Text = "❌ " + outMsg;
                 }
             };
-            pnlML.Controls.Add(btnActivate);
+            pnlMain.Controls.Add(btnActivate);
 
             var btnBuy = new Button
             {
@@ -98,7 +98,7 @@ namespace FreeAdMarketerApp
                 try { System.Diagnostics.Process.Start(LicenseManager.BuyUrl); }
                 catch (Exception ex) { MessageBox.Show("Could not open browser: " + ex.Message); }
             };
-            pnlML.Controls.Add(btnBuy);
+            pnlMain.Controls.Add(btnBuy);
 
             var btnDeactivate = new Button
             {
@@ -120,7 +120,7 @@ namespace FreeAdMarketerApp
                 lblMsg.Text = "License deactivated. Reverted to trial mode.";
                 UpdateStatusLabel();
             };
-            pnlML.Controls.Add(btnDeactivate);
+            pnlMain.Controls.Add(btnDeactivate);
 
             var lblFeat = new Label
             {
@@ -130,10 +130,10 @@ namespace FreeAdMarketerApp
                 Location = new Point(24, 214),
                 Size = new Size(510, 100)
             };
-            pnlML.Controls.Add(lblFeat);
+            pnlMain.Controls.Add(lblFeat);
 
-            this.Controls.Add(pnlML);
-            pnlML.BringToFront();
+            this.Controls.Add(pnlMain);
+            pnlMain.BringToFront();
         }
 
         private void UpdateStatusLabel()
