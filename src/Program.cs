@@ -123,7 +123,7 @@ namespace FreeAdMarketerApp
             menu.Items.Add("🚀 Open Free Ad Marketer Studio", null, (s, e) => LaunchBrowser());
             menu.Items.Add("-");
             menu.Items.Add("🔑 License & Activation", null, (s, e) => OpenLicenseDialog());
-            menu.Items.Add("💳 Buy PRO License ($29.00 - PayPal)", null, (s, e) => Process.Start("https://www.paypal.com/cgi-bin/webscr?cmd=_xclick&business=billing%40shop.example&item_name=Free+Ad+Marketer+Studio+PRO&item_number=ad-marketer&custom=ad-marketer&amount=29.00&currency_code=USD&no_shipping=1&notify_url=https%3A%2F%2Fshop.example%2Fapi%2Fsync.php&return=https%3A%2F%2Fshop.example&cancel_return=https%3A%2F%2Fshop.example"));
+            menu.Items.Add("💳 Buy PRO License ($29.00 - PayPal)", null, (s, e) => Process.Start(LicenseManager.BuyUrl));
             menu.Items.Add("-");
             menu.Items.Add("❌ Exit", null, (s, e) => { Cleanup(); Application.Exit(); });
 
