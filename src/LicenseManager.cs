@@ -127,8 +127,8 @@ namespace FreeAdMarketerApp
             try
             {
                 string basePath = AppDomain.CurrentDomain.BaseDirectory;
-                string localOath = Path.Combine(basePath, "data", "license.json");
-                if (File.Exists(localOath)) File.Delete(localOath);
+                string localPath = Path.Combine(basePath, "data", "license.json");
+                if (File.Exists(localPath)) File.Delete(localPath);
 
                 string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
                 string appDataFile = Path.Combine(appData, "NorvaVo", "ad_marketer_license.json");
